@@ -810,6 +810,47 @@ namespace SpamSource
 
 
         /// <summary>
+        /// Builds one MESSAGE_DATA for each mail, report or post item in the selection, whose
+        /// indexes are 1-based. Other item types are skipped, and null means nothing was processed.
+        /// </summary>
+        public ArrayList ProcessSelectedMessages(Outlook.Selection selection, Settings pSettings, string tempdir2)
+        {
+            ArrayList dataarray = new ArrayList();
+
+            for (int i = 1; i <= selection.Count; i++)
+            {
+                object item = selection.Item(i);
+                MESSAGE_DATA mdata = new MESSAGE_DATA();
+                mdata.mimedata = "";
+                mdata.body = "";
+                mdata.header = "";
+                mdata.subject = "";
+                mdata.attachment_data = "";
+
+                bool processed = false;
+                if (item is Outlook.MailItem)
+                {
+                    processed = ProcessMailItem((Outlook._MailItem)item, ref mdata, pSettings);
+                }
+                else if (item is Outlook.ReportItem)
+                {
+                    processed = ProcessReportItem((Outlook._ReportItem)item, ref mdata, pSettings);
+                }
+                else if (item is Outlook.PostItem)
+                {
+                    processed = ProcessPostItem((Outlook._PostItem)item, ref mdata, pSettings);
+                }
+
+                if (processed)
+                {
+                    dataarray.Add(mdata);
+                }
+            }
+
+            return dataarray.Count > 0 ? dataarray : null;
+        }
+
+        /// <summary>
         /// Builds a list holding exactly one MESSAGE_DATA for a mail, post or report item. The
         /// strings start empty rather than null, so later Length checks and concatenation do not
         /// fail on missing parts.
