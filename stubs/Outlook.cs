@@ -360,19 +360,29 @@ namespace Microsoft.Office.Interop.Outlook
             }
         }
 
+        /// <summary>
+        /// Reads an item's file. Lines before its first header field (such as Exchange's
+        /// "Microsoft Mail Internet Headers Version 2.0") belong to its transport headers only.
+        /// </summary>
         public static OutlookItem Load(OutlookApplication app, string path)
         {
-            MimeMessage message = MimeMessage.Load(path);
-            if (message.Headers[ClassMark] == "IPM.Post")
+            string text = File.ReadAllText(path, Encoding.ASCII);
+            int start = 0;
+            while (start < text.Length && text.IndexOf(':', start) > text.IndexOf('\n', start))
             {
-                return new PostItemStandIn(app, path, message);
+                start = text.IndexOf('\n', start) + 1;
             }
-            if (message.Body is MultipartReport)
-            {
-                return new ReportItemStandIn(app, path, message);
-            }
-            return new MailItemStandIn(app, path, message);
+            MimeMessage message = MimeMessage.Load(new MemoryStream(Encoding.ASCII.GetBytes(text.Substring(start))));
+            OutlookItem item = message.Headers[ClassMark] == "IPM.Post" ? new PostItemStandIn(app, path, message)
+                : message.Body is MultipartReport ? new ReportItemStandIn(app, path, message)
+                : (OutlookItem)new MailItemStandIn(app, path, message);
+            item.Prefix = text.Substring(0, start);
+            return item;
         }
+
+        string Prefix { get; set; } = "";
+
+        static string Crlf(string text) => text?.Replace("\r\n", "\n").Replace("\n", "\r\n");
 
         public string FilePath { get; private set; }
 
@@ -388,13 +398,13 @@ namespace Microsoft.Office.Interop.Outlook
 
         public string Body
         {
-            get => FilePath == null ? newBody : Message.TextBody ?? "";
+            get => FilePath == null ? newBody : Crlf(Message.TextBody) ?? "";
             set { newBody = value; Compose(); }
         }
 
         public string HTMLBody
         {
-            get => Message.HtmlBody ?? "";
+            get => Crlf(Message.HtmlBody) ?? "";
             set => Message.Body = new TextPart("html") { Text = value };
         }
 
@@ -422,7 +432,7 @@ namespace Microsoft.Office.Interop.Outlook
 
         public Inspector GetInspector => new InspectorStandIn(this);
 
-        internal IEnumerable<MimeEntity> AttachmentParts => FilePath == null ? added : Message.Attachments;
+        internal IEnumerable<MimeEntity> AttachmentParts => FilePath == null ? added : Message.BodyParts.Where(p => p.IsAttachment || p is MessagePart);
 
         internal void AddAttachment(MimeEntity part)
         {
@@ -455,14 +465,14 @@ namespace Microsoft.Office.Interop.Outlook
                 props[0x0C1F001E] = from?.Address ?? "";
                 props[0x0E04001E] = Message.To.ToString();
                 props[0x00390040] = Message.Date;
-                props[0x1000001E] = Message.TextBody ?? "";
-                props[0x1013001E] = Message.HtmlBody ?? "";
+                props[0x1000001E] = Crlf(Message.TextBody) ?? "";
+                props[0x1013001E] = HTMLBody;
                 props[0x0E13000D] = AttachmentParts.Select(AttachmentProps).ToArray();
                 if (raw != null)
                 {
                     string text = Encoding.ASCII.GetString(raw);
                     int end = text.IndexOf("\r\n\r\n", StringComparison.Ordinal);
-                    props[0x007D001E] = end < 0 ? text : text.Substring(0, end + 2);
+                    props[0x007D001E] = Prefix + (end < 0 ? text : text.Substring(0, end + 2));
                     if (app.KeepRawMime)
                     {
                         props[0x66590102] = raw.Cast<object>().ToArray();
@@ -549,7 +559,7 @@ namespace Microsoft.Office.Interop.Outlook
             {
                 Message.Headers.Add(DeleteMark, "1");
             }
-            File.WriteAllBytes(FilePath, Write(Message));
+            File.WriteAllBytes(FilePath, Encoding.ASCII.GetBytes(Prefix).Concat(Write(Message)).ToArray());
             Message.Headers.RemoveAll(ClassMark);
             Message.Headers.RemoveAll(ReadMark);
             Message.Headers.RemoveAll(DeleteMark);

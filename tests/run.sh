@@ -7,4 +7,4 @@ dotnet build tests/Tests.csproj -nologo -v q
 runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 HOME="$(mktemp -d)"
 export HOME MONO_IOMAP=all MONO_REGISTRY_PATH="$HOME/registry"
-xvfb-run -a mono "$runner" tests/bin/Debug/net48/Tests.dll -parallel none -noshadow "$@"
+xvfb-run -a mono "$runner" tests/bin/Debug/net48/Tests.dll -parallel none -noappdomain "$@"

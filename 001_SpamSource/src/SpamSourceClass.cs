@@ -1370,7 +1370,7 @@ namespace SpamSource
 
                 //Don't care about the attachment subject as the inner message has sufficient information
                 //No need to get anymore information as we store the other headers when this is passed for further processing
-                pData.mimedata = smsg.Attachments[0].AsText;
+                pData.mimedata = smsg.Attachments[1].AsText;
                 pData.original_mime = true;
 
                 if ( smsg != null)
@@ -1498,7 +1498,7 @@ namespace SpamSource
 
                 //Don't care about the attachment subject as the inner message has sufficient information
                 //No need to get anymore information as we store the other headers when this is passed for further processing
-                pData.mimedata = smsg.Attachments[0].AsText;
+                pData.mimedata = smsg.Attachments[1].AsText;
                 pData.original_mime = true;
 
                 if ( smsg != null)
@@ -1622,7 +1622,7 @@ namespace SpamSource
             {
                 Redemption.SafePostItem smsg = new Redemption.SafePostItem();
                 smsg.Item = mailitem;
-                pData.mimedata = smsg.Attachments[0].AsText;
+                pData.mimedata = smsg.Attachments[1].AsText;
                 pData.original_mime = true;
                 if ( smsg != null)
                 {
