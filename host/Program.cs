@@ -245,6 +245,18 @@ public static class OutlookHost
 
         void Click(string where, string caption, bool ctrl, StringBuilder shown)
         {
+            if (ctrl)
+            {
+                using (Form window = new Form { Text = "Outlook", StartPosition = FormStartPosition.Manual, Bounds = Screen.PrimaryScreen.Bounds })
+                {
+                    window.Show();
+                    window.Activate();
+                    HoldCtrl(true);
+                    Click(where, caption, false, shown);
+                    HoldCtrl(false);
+                }
+                return;
+            }
             foreach (ADXAddinModule module in Modules)
             {
                 if (where == "bar")
@@ -269,6 +281,24 @@ public static class OutlookHost
                 }
             }
             shown.AppendLine("no " + where + " control \"" + caption + "\" is shown");
+        }
+
+        [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr name);
+        [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
+        [DllImport("libX11.so.6")] static extern byte XKeysymToKeycode(IntPtr display, IntPtr keysym);
+        [DllImport("libXtst.so.6")] static extern int XTestFakeKeyEvent(IntPtr display, uint keycode, bool press, IntPtr delay);
+
+        /// <summary>Presses or releases Ctrl in the X server, and waits until the window has seen it.</summary>
+        static void HoldCtrl(bool down)
+        {
+            IntPtr display = XOpenDisplay(IntPtr.Zero);
+            XTestFakeKeyEvent(display, XKeysymToKeycode(display, (IntPtr)0xffe3), down, IntPtr.Zero);
+            XCloseDisplay(display);
+            for (int wait = 0; wait < 100 && (Control.ModifierKeys == Keys.Control) != down; wait++)
+            {
+                System.Windows.Forms.Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
         }
 
         /// <summary>A user reads each message box that is up and clicks OK.</summary>
