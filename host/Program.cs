@@ -224,6 +224,9 @@ public static class OutlookHost
                     case "ctrl-click":
                         Click(words[0], string.Join(" ", words.Skip(1)), action == "ctrl-click", shown);
                         break;
+                    case "options":
+                        Options(words, shown);
+                        break;
                     case "send-receive":
                         App.DeliverNow();
                         break;
@@ -281,6 +284,58 @@ public static class OutlookHost
                 }
             }
             shown.AppendLine("no " + where + " control \"" + caption + "\" is shown");
+        }
+
+        /// <summary>
+        /// Outlook's Options dialog with each add-in's page: fields are changed as FIELD=VALUE
+        /// says (folder=NAME picks the move folder, screenshot=FILE saves a picture), then applied.
+        /// </summary>
+        void Options(List<string> changes, StringBuilder shown)
+        {
+            foreach (ADXAddinModule module in Modules)
+            {
+                using (Form dialog = new Form { Text = "Options", Size = new System.Drawing.Size(500, 720) })
+                {
+                    ADXOlPropertyPage page = (ADXOlPropertyPage)Activator.CreateInstance(module.GetType().Assembly.GetType(module.PageType, true));
+                    TabControl tabs = new TabControl { Dock = DockStyle.Fill };
+                    tabs.TabPages.Add(module.PageTitle);
+                    tabs.TabPages[0].Controls.Add(page);
+                    dialog.Controls.Add(tabs);
+                    dialog.Show();
+                    System.Windows.Forms.Application.DoEvents();
+                    foreach (string change in changes)
+                    {
+                        string name = change.Substring(0, change.IndexOf('=')), value = change.Substring(name.Length + 1);
+                        Control control = page.Controls.Find(name == "folder" ? "move_folder" : name, true).FirstOrDefault();
+                        if (name == "screenshot")
+                        {
+                            System.Drawing.Bitmap picture = new System.Drawing.Bitmap(dialog.Width, dialog.Height);
+                            Draw(dialog, picture, System.Drawing.Point.Empty);
+                            picture.Save(value, System.Drawing.Imaging.ImageFormat.Png);
+                        }
+                        else if (name == "folder")
+                        {
+                            App.PickedFolder = value;
+                            ((Button)control).PerformClick();
+                        }
+                        else if (control is CheckBox box) box.Checked = bool.Parse(value);
+                        else if (control is NumericUpDown number) number.Value = int.Parse(value);
+                        else if (control != null) control.Text = value;
+                        else shown.AppendLine("no option " + name);
+                    }
+                    page.Apply();
+                    shown.AppendLine("Options applied: " + module.PageTitle);
+                }
+            }
+        }
+
+        static void Draw(Control control, System.Drawing.Bitmap picture, System.Drawing.Point at)
+        {
+            control.DrawToBitmap(picture, new System.Drawing.Rectangle(at, control.Size));
+            foreach (Control child in control.Controls)
+            {
+                Draw(child, picture, new System.Drawing.Point(at.X + child.Left, at.Y + child.Top));
+            }
         }
 
         [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr name);

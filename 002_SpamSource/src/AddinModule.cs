@@ -869,7 +869,7 @@ namespace SpamSource
     /// Always writes the per-user file and overwrites any existing one; the folder is created
     /// during initialization before this can run.
     /// </summary>
-    private static bool SaveSettings(Settings pSettings)
+    internal static bool SaveSettings(Settings pSettings)
     {
       
       String path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\SpamSource\\";
