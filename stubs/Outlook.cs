@@ -351,9 +351,7 @@ namespace Microsoft.Office.Interop.Outlook
             Message = message;
             UnReadState = path != null && message.Headers[ReadMark] != "1";
             DeleteAfterSubmit = message.Headers[DeleteMark] == "1";
-            message.Headers.RemoveAll(ClassMark);
-            message.Headers.RemoveAll(ReadMark);
-            message.Headers.RemoveAll(DeleteMark);
+            RemoveMarks(message);
             if (path != null)
             {
                 raw = Write(message);
@@ -560,12 +558,17 @@ namespace Microsoft.Office.Interop.Outlook
                 Message.Headers.Add(DeleteMark, "1");
             }
             File.WriteAllBytes(FilePath, Encoding.ASCII.GetBytes(Prefix).Concat(Write(Message)).ToArray());
-            Message.Headers.RemoveAll(ClassMark);
-            Message.Headers.RemoveAll(ReadMark);
-            Message.Headers.RemoveAll(DeleteMark);
+            RemoveMarks(Message);
         }
 
-        internal static readonly FormatOptions Dos = new FormatOptions { NewLineFormat = NewLineFormat.Dos };
+        static void RemoveMarks(MimeMessage message)
+        {
+            message.Headers.RemoveAll(ClassMark);
+            message.Headers.RemoveAll(ReadMark);
+            message.Headers.RemoveAll(DeleteMark);
+        }
+
+        public static readonly FormatOptions Dos = new FormatOptions { NewLineFormat = NewLineFormat.Dos };
 
         static byte[] Write(MimeMessage message)
         {

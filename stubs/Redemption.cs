@@ -90,7 +90,7 @@ namespace Redemption
                 body.Attachments.Add((string)attachment[0x3707001E], (byte[])attachment[0x37010102], ContentType.Parse((string)attachment[0x370E001E]));
             }
             message.Body = body.ToMessageBody();
-            message.WriteTo(new FormatOptions { NewLineFormat = NewLineFormat.Dos }, Path);
+            message.WriteTo(OutlookItem.Dos, Path);
         }
     }
 
