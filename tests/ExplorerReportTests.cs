@@ -143,6 +143,16 @@ public class ExplorerReportTests
     }
 
     [Fact]
+    public void PostItem_IsReportedWithItsBody()
+    {
+        OutlookHost.Session s = Harness.Start(Harness.Spam(), new[] { Harness.Eml("Loans", "Loans at 0%.", headers: "X-Outlook-Class: IPM.Post\r\n") });
+        s.Run("select", "Inbox", "1");
+        s.Run("click", "bar", "Report Spam");
+
+        Assert.EndsWith("\r\n\r\nLoans at 0%.", s.Items("Outbox").Single().Body.TrimEnd());
+    }
+
+    [Fact]
     public void HarmlessMistakes_GiveTheCodesOwnAnswer()
     {
         OutlookHost.Session s = Harness.Start(Harness.Spam(x => { x.address_list = ""; x.post_process = 1; }), new[] { Harness.Eml("One") });

@@ -1651,26 +1651,25 @@ namespace SpamSource
             ASCIIEncoding encoding = new ASCIIEncoding();
 
             object value1 = utils.HrGetOneProp(mailitem.MAPIOBJECT, PR_INTERNET_CONTENT);
+            string temp = null;
             if (value1 != null)
             {
                 object[] lableValues = (object[])value1;
                 byte[] bin = new byte[lableValues.GetLength(0)];
                 Array.Copy(lableValues, bin, lableValues.GetLength(0));
 
-                // The decoded bytes are not stored here. The test below uses the transport header
-                // string in value.
-                encoding.GetString(bin);
+                temp = encoding.GetString(bin);
             }
 
-            if (!String.IsNullOrEmpty(value))
+            if (!String.IsNullOrEmpty(temp))
             {
-                pData.mimedata = value.ToString();
+                pData.mimedata = temp;
                 pData.original_mime = true;
-                Log.LogThis("Retrieved full MIME.  Length: " + value.Length, LogThis.eloglevel.info);
+                Log.LogThis("Retrieved full MIME.  Length: " + temp.Length, LogThis.eloglevel.info);
             }
             else
             {
-                // Post items rebuild MIME whenever the transport headers are empty.
+                // Post items rebuild MIME whenever the raw MIME is missing.
                 pData.original_mime = false;
 
                 //Its a rather lame way to do this but warning messages pop up with outlook
