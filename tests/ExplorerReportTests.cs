@@ -93,14 +93,14 @@ public class ExplorerReportTests
     [Fact]
     public void RepairMessages_RemovesMarker_RenamesContentType_AndFoldsBrokenHeaders()
     {
-        string message = "Microsoft Mail Internet Headers Version 2.0\r\n" + Harness.Eml("Broken", headers: "X-Long: first\r\nsecond line\r\n");
+        string message = "Microsoft Mail Internet Headers Version 2.0\r\n" + Harness.Eml("Broken", headers: "X-Long: first\r\nsecond line\r\nX-Two: 2\r\ntwo\r\nX-Three: 3\r\nthree\r\n");
         OutlookHost.Session s = Harness.Start(Harness.Spam(x => { x.headers_only = true; x.nonRFC2822 = true; x.HeaderRepair = true; }), new[] { message });
         s.Run("select", "Inbox", "1");
         s.Run("click", "bar", "Report Spam");
         string folded = s.Items("Outbox").Single().Body;
 
         Assert.DoesNotContain("Microsoft Mail Internet Headers", folded);
-        Assert.Contains("X-Long: first\r\n\tsecond line\r\n", folded);
+        Assert.Contains("X-Long: first\r\n\tsecond line\r\nX-Two: 2\r\n\ttwo\r\nX-Three: 3\r\n\tthree\r\nMIME-Version", folded);
 
         s = Harness.Start(Harness.Spam(x => { x.headers_only = true; x.ContentType = true; }), new[] { Harness.Eml("Plain") });
         s.Run("select", "Inbox", "1");
@@ -180,10 +180,25 @@ public class ExplorerReportTests
         Assert.Equal(new[] { "One.txt", "Two.txt" }, sent.Select(r => r.Message.Attachments.Single().ContentDisposition.FileName));
         Assert.Contains("Buy.QmFk\r\n\r\n", Text(sent[1].Message.Attachments.Single()));
 
-        settings.sent_items = true;
+        Assert.True(library.ReportSelectedMessages(data, s.App, settings, true));
         settings.send_as_attachment = false;
+        Assert.True(library.ReportSelectedMessages(data, s.App, settings, true));
+        Assert.Equal(new[] { "ham@reports.example.net Non-Spam Report" }, s.Items("Sent Items").Skip(2).Select(r => r.Message.To + " " + r.Subject).Distinct());
+        Assert.Equal(5, s.Items("Sent Items").Count);
+
+        settings.sent_items = true;
         Assert.True(library.ReportSelectedMessages(data, s.App, settings, false));
         Assert.Empty(s.Items("Outbox"));
-        Assert.Equal(2, s.Items("Sent Items").Count);
+        Assert.Equal(5, s.Items("Sent Items").Count);
+    }
+
+    [Fact]
+    public void FixRebuiltMIME_PutsTheRebuiltContentFieldsUnderTheOriginalHeaders()
+    {
+        SpamSourceClass library = new SpamSourceClass(Path.Combine(Path.GetTempPath(), "lib.log"), "key", "{00000000-0000-0000-0000-000000000000}");
+        string mime = "From: a@example.org\r\nContent-Type: text/plain\r\nContent-Description: offer\r\nMIME-Version: 1.0\r\n\r\nBuy now.";
+
+        Assert.True(library.FixRebuiltMIME("Received: x\r\nContent-Type: text/html\r\nContent-Description: old\r\nSubject: Keep\r\n", ref mime));
+        Assert.Equal("Received: x\r\nSubject: Keep\r\nContent-Type: text/plain\r\nContent-Description: offer\r\n\r\nBuy now.", mime);
     }
 }

@@ -185,7 +185,7 @@ namespace SpamSource
                         {
                             // The returned SPropTagArray starts with a 4-byte count, so the single
                             // tag GetIDsFromNames produced sits right after it at offset 4.
-                            UInt32 ulCount = (UInt32)Marshal.ReadInt32(new IntPtr(propsReturnedPtr.ToInt32() + 4));
+                            UInt32 ulCount = (UInt32)Marshal.ReadInt32(IntPtr.Add(propsReturnedPtr, 4));
                             // A MAPI tag keeps the property ID in its high 16 bits and the type in
                             // its low 16 bits, so only the type is swapped for PT_STRING8. For
                             // example 0x8123001F becomes 0x8123001E.
@@ -214,13 +214,13 @@ namespace SpamSource
                     // part way. Each pointer is tested against zero because any step may have
                     // thrown before its allocation.
                     if (valPtr != IntPtr.Zero) { Marshal.FreeHGlobal(valPtr); }
-                    if (lpInputValPtr != IntPtr.Zero) { Marshal.DestroyStructure(lpInputValPtr, typeof(SPropValue)); }
+                    if (lpInputValPtr != IntPtr.Zero) { Marshal.DestroyStructure(lpInputValPtr, typeof(SPropValue)); Marshal.FreeHGlobal(lpInputValPtr); }
                     // This buffer was allocated by MAPI inside GetIDsFromNames, so it goes back
                     // through MAPIFreeBuffer and not through the Marshal heap.
                     if (propsReturnedPtr != IntPtr.Zero) { MAPI.MAPIFreeBuffer(propsReturnedPtr); }
-                    if (grPtr != IntPtr.Zero) { Marshal.DestroyStructure(grPtr, typeof(Guid)); }
+                    if (grPtr != IntPtr.Zero) { Marshal.DestroyStructure(grPtr, typeof(Guid)); Marshal.FreeHGlobal(grPtr); }
                     if (lpInputNamePtr != IntPtr.Zero) { Marshal.FreeHGlobal(lpInputNamePtr); }
-                    if (lpInputNamesPtr != IntPtr.Zero) { Marshal.DestroyStructure(lpInputNamesPtr, typeof(MAPINAMEID)); }
+                    if (lpInputNamesPtr != IntPtr.Zero) { Marshal.DestroyStructure(lpInputNamesPtr, typeof(MAPINAMEID)); Marshal.FreeHGlobal(lpInputNamesPtr); }
                 }
             }
         }
@@ -398,8 +398,7 @@ namespace SpamSource
 
                         AttachDataToMessage(tempdata, mdata.subject, tempdir, i, ref newMsg, pSettings.file_ext, pSettings.file_format);
                         // Without bulk, each attachment is sent at once and a new blank report
-                        // replaces it. That replacement always goes to the spam list with the
-                        // fixed "Spam Report" subject, whatever report_non_spam says.
+                        // replaces it, to the same list as the first, with a fixed subject.
                         if ( pSettings.bulk == false)
                         {
                             //Build each report individually
@@ -423,14 +422,14 @@ namespace SpamSource
                             safeNewMsg.Item = newMsg;
 
                             //Populate To: field with spam and/or ham address if they are present.
-                            string[] recipients = pSettings.address_list.Split(';');
+                            string[] recipients = (report_non_spam ? pSettings.ham_address_list : pSettings.address_list).Split(';');
                             foreach (string aRecipient in recipients)
                             {
                                 safeNewMsg.Recipients.Add(aRecipient);
                             }
                             safeNewMsg.Recipients.ResolveAll();
 
-                            newMsg.Subject = "Spam Report";
+                            newMsg.Subject = report_non_spam ? "Non-Spam Report" : "Spam Report";
                             newMsg.Body = "Message Data Attached";
                         }
                     }
@@ -465,7 +464,7 @@ namespace SpamSource
                 if (newMsg != null)
                 {
                     //Populate To: field with spam and/or ham address if they are present.
-                    string[] recipients = pSettings.address_list.Split(';');
+                    string[] recipients = (report_non_spam ? pSettings.ham_address_list : pSettings.address_list).Split(';');
                     foreach (string aRecipient in recipients)
                     {
                         safeNewMsg.Recipients.Add(aRecipient);
@@ -475,7 +474,7 @@ namespace SpamSource
 
                     if ( pSettings.subject.Length == 0 )
                     {
-                        newMsg.Subject = "Spam Report";
+                        newMsg.Subject = report_non_spam ? "Non-Spam Report" : "Spam Report";
                     }
                     else
                     {
@@ -630,7 +629,7 @@ namespace SpamSource
                         else
                         {
                             //Rebuild MIME or send original
-                            if (mdata.mimedata.Length > 0 && mdata.original_mime || pSettings.message_handling == (int)SpamSourceClass.message_handling_types.REBUILD_MIME )
+                            if (mdata.mimedata.Length > 0 && (mdata.original_mime || pSettings.message_handling == (int)SpamSourceClass.message_handling_types.REBUILD_MIME))
                             {
                                 tempdata = mdata.mimedata;
                             }
@@ -760,7 +759,7 @@ namespace SpamSource
                         else
                         {
                             //Prefer original MIME or build one from scratch using header and body
-                            if (mdata.mimedata.Length > 0 && mdata.original_mime || pSettings.message_handling == (int)SpamSourceClass.message_handling_types.REBUILD_MIME )
+                            if (mdata.mimedata.Length > 0 && (mdata.original_mime || pSettings.message_handling == (int)SpamSourceClass.message_handling_types.REBUILD_MIME))
                             {
                                 Log.LogThis("Sending MIME data", LogThis.eloglevel.info);
                                 tempdata = mdata.mimedata;
@@ -1298,9 +1297,9 @@ namespace SpamSource
                 {
                     MatchCollection mc = HEADER_TITLE.Matches(mdata.header);
 
-                    // The field boundaries come from matches taken once before the loop. Each
-                    // replacement edits the whole header string with string.Replace, so an
-                    // identical span that appears elsewhere is folded as well.
+                    // The field boundaries are matched again after each replacement, which
+                    // lengthens the string. Each replacement edits the whole header string with
+                    // string.Replace, so an identical span that appears elsewhere is folded as well.
                     for (int j = 0; j < mc.Count; j++)
                     {
                         string temp = "";
@@ -1317,6 +1316,7 @@ namespace SpamSource
                             if (String.Compare(temp, temp2) != 0)
                             {                           
                                 mdata.header = (mdata.header).Replace(temp, temp2);
+                                mc = HEADER_TITLE.Matches(mdata.header);
                             }
                         }
                         else if (j == mc.Count - 1)
@@ -1723,6 +1723,9 @@ namespace SpamSource
             //Lets see if we get the correct message editor type
             pData.bodytype = (int)mailitem.GetInspector.EditorType;
 
+            //Cleanup
+            utils.Cleanup();
+
             return true;
         }
 
@@ -2103,6 +2106,10 @@ namespace SpamSource
                     {
                         headers = headers.Replace(offendingline, "");
                         offendingline = "";
+                        // The removal shortens headers, so the fields are matched again and the
+                        // one that now stands at i is looked at next.
+                        mylinematches = HEADER_TITLE.Matches(headers);
+                        i--;
                     }
 
                 }
@@ -2120,11 +2127,13 @@ namespace SpamSource
 
                 if (!string.IsNullOrEmpty(contenttype))
                 {
+                    // The extracted fields may end in CRLF; without it no blank line can end the
+                    // header block early.
+                    contenttype = contenttype.TrimEnd(charsToTrim);
                     if (!string.IsNullOrEmpty(contentdescrip))
                     {
-                        // The description goes directly under the content type, and both carry
-                        // whatever line ending they had when they were extracted.
-                        contenttype = contenttype + CRLF + contentdescrip;
+                        // The description goes directly under the content type.
+                        contenttype = contenttype + CRLF + contentdescrip.TrimEnd(charsToTrim);
                     }
                     headers = headers + CRLF + contenttype;
                 }
