@@ -19,12 +19,14 @@ public class InspectorTests
     [Fact]
     public void ReportNonSpam_FromOpenMessage_SendsToHamListAndKeepsIt()
     {
-        OutlookHost.Session s = Harness.Start(Harness.Spam(x => x.post_process = 1), Inbox);
+        OutlookHost.Session s = Harness.Start(Harness.Spam(x => x.post_process = 1), Inbox.Append(Harness.Eml("Post", headers: "X-Outlook-Class: IPM.Post\r\n")).ToArray());
         s.Run("open", "Inbox", "1");
         s.Run("click", "ribbon", "Report Non-Spam");
+        s.Run("open", "Inbox", "3");
+        s.Run("click", "ribbon", "Report Non-Spam");
 
-        Assert.Equal("ham@reports.example.net", s.Items("Outbox").Single().Message.To.ToString());
-        Assert.Equal(2, s.Items("Inbox").Count);
+        Assert.Equal(new[] { "ham@reports.example.net", "ham@reports.example.net" }, s.Items("Outbox").Select(r => r.Message.To.ToString()));
+        Assert.Equal(3, s.Items("Inbox").Count);
     }
 
     [Fact]

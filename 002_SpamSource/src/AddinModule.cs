@@ -282,16 +282,18 @@ namespace SpamSource
                 if (File.Exists(path + "user.config"))
                 {
                     XmlSerializer settingsserializer = new XmlSerializer(typeof(Settings));
-                    TextReader textReader = new StreamReader(path + "user.config");
-                    this._appSettings = (Settings)settingsserializer.Deserialize(textReader);
-                    textReader.Close();
+                    using (TextReader textReader = new StreamReader(path + "user.config"))
+                    {
+                        this._appSettings = (Settings)settingsserializer.Deserialize(textReader);
+                    }
                 }
                 else if (File.Exists(cpath + "user.config"))
                 {
                     XmlSerializer settingsserializer = new XmlSerializer(typeof(Settings));
-                    TextReader textReader = new StreamReader(cpath + "user.config");
-                    this._appSettings = (Settings)settingsserializer.Deserialize(textReader);
-                    textReader.Close();
+                    using (TextReader textReader = new StreamReader(cpath + "user.config"))
+                    {
+                        this._appSettings = (Settings)settingsserializer.Deserialize(textReader);
+                    }
                 }
                 else
                 {
@@ -601,6 +603,7 @@ namespace SpamSource
       {
         MessageBox.Show("No Messages Selected", "SpamSource Error");
         // Returning here happens before warnings are disabled, so there is nothing to switch back.
+        Marshal.ReleaseComObject(vSelected); Marshal.ReleaseComObject(vExplorer);
         return;
       }
       vSecure.DisableOOMWarnings = true;
@@ -610,6 +613,7 @@ namespace SpamSource
       {
         Log.LogThis("Messages selected, however no messages processed.", eloglevel.warn);
         vSecure.DisableOOMWarnings = false;
+        Marshal.ReleaseComObject(vSelected); Marshal.ReleaseComObject(vExplorer);
         return;
       }
       if (data.Count > 0)
@@ -688,6 +692,7 @@ namespace SpamSource
       if (vSelected.Count == 0)
       {
         MessageBox.Show("No Messages Selected", "SpamSource Error");
+        Marshal.ReleaseComObject(vSelected); Marshal.ReleaseComObject(vExplorer);
         return;
       }
       vSecure.DisableOOMWarnings = true;
@@ -696,6 +701,7 @@ namespace SpamSource
       {
         Log.LogThis("Messages selected, however no messages processed.", eloglevel.warn);
         vSecure.DisableOOMWarnings = false;
+        Marshal.ReleaseComObject(vSelected); Marshal.ReleaseComObject(vExplorer);
         return;
       }
       if (data.Count > 0)
@@ -760,7 +766,7 @@ namespace SpamSource
 
       AddinExpress.Outlook.SecurityManager vSecure = new AddinExpress.Outlook.SecurityManager();
       Outlook._Inspector vInspector = this.OutlookApp.ActiveInspector();
-      Outlook._MailItem mailItem = (Outlook._MailItem)vInspector.CurrentItem;
+      object mailItem = vInspector.CurrentItem;
       vSecure.DisableOOMWarnings = true;
       ArrayList data = this._spamsource.ProcessSingleMessage(mailItem, this._appSettings);
       if (data.Count > 0)
@@ -955,11 +961,11 @@ namespace SpamSource
         case MailType.MtRecieved:
           if (string.Compare(this.adxOlInspectorCommandBar1.CommandBarName, "Standard", true) == 0)
           {
-            this._adxCommandBarButton2.Visible = true;
+            this._adxCommandBarButton2.Visible = this._appSettings.inspector_enabled;
             this._adxCommandBarButton2.Enabled = true;
-            // The non-spam button is shown only when a ham address list is configured; otherwise
-            // it keeps its earlier state.
-            if ((this._appSettings.ham_address_list != null) && (this._appSettings.ham_address_list.Length > 0))
+            // The non-spam button is shown only when the inspector buttons are on and a ham
+            // address list is configured; otherwise it keeps its earlier state.
+            if (this._appSettings.inspector_enabled && (this._appSettings.ham_address_list != null) && (this._appSettings.ham_address_list.Length > 0))
             {
               this._adxCommandBarButton4.Visible = true;
               this._adxCommandBarButton4.Enabled = true;
@@ -968,7 +974,7 @@ namespace SpamSource
           else
           {
             this.adxOlInspectorCommandBar1.Enabled = true;
-            this.adxOlInspectorCommandBar1.Visible = true;
+            this.adxOlInspectorCommandBar1.Visible = this._appSettings.inspector_enabled;
           }
           break;
         // Non-mail items and failed reads only re-enable the bar, and leave visibility as the last
@@ -995,16 +1001,14 @@ namespace SpamSource
 			{
 				// The flag is raised only around this call; OnClickButton1 reads it to copy the
 				// first processed message to the clipboard instead of sending, and lowering it
-				// afterwards keeps later clicks sending.
+				// afterwards, even when the call throws, keeps later clicks sending.
 				this._clipboard = true;
-				OnClickButton1(sender);
-				this._clipboard = false;
+				try { OnClickButton1(sender); } finally { this._clipboard = false; }
 			}
 			if (context is Outlook.Inspector) 
 			{
 				this._clipboard = true;
-				OnClickButton2(sender);
-				this._clipboard = false;
+				try { OnClickButton2(sender); } finally { this._clipboard = false; }
 			}
 			Marshal.ReleaseComObject(context);
 		}
