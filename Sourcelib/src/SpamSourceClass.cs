@@ -20,7 +20,7 @@ namespace SpamSource
     public class SpamSourceClass
     {
         // --- Constants ------------------------
-        private const string magicGUID = "{00020386-0000-0000-C000-000000000046}";
+        private const string PS_INTERNET_HEADERS = "{00020386-0000-0000-C000-000000000046}";
         /// <summary>
         /// The names double as the integer file_format values: txt is 0, msg is 1 and eml is 2.
         /// </summary>
@@ -100,8 +100,6 @@ namespace SpamSource
                 System.Reflection.Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
                 Log.LogHeader(Log.LogName + " Sourcelib version: " + assembly.GetName().Version.ToString(), elogheaderlevel.Level_1);
 
-                RegistryKey rk = Microsoft.Win32.Registry.LocalMachine;
-
                 string redemptionPath = GetComponentPath(UUID);
                 // When MSI reports no install location, the Redemption DLLs are loaded from the
                 // default folder.
@@ -163,7 +161,7 @@ namespace SpamSource
                 {
                     // The named property set GUID is fixed; every header written through this
                     // method lives in that one set.
-                    Guid gr = new Guid(magicGUID);
+                    Guid gr = new Guid(PS_INTERNET_HEADERS);
                     lpInputNamesPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(MAPINAMEID)));
                     grPtr = Marshal.AllocHGlobal(Marshal.SizeOf(gr));
                     Marshal.StructureToPtr(gr, grPtr, false);
@@ -185,13 +183,13 @@ namespace SpamSource
                         {
                             // The returned SPropTagArray starts with a 4-byte count, so the single
                             // tag GetIDsFromNames produced sits right after it at offset 4.
-                            UInt32 ulCount = (UInt32)Marshal.ReadInt32(IntPtr.Add(propsReturnedPtr, 4));
+                            UInt32 ulPropTag = (UInt32)Marshal.ReadInt32(IntPtr.Add(propsReturnedPtr, 4));
                             // A MAPI tag keeps the property ID in its high 16 bits and the type in
                             // its low 16 bits, so only the type is swapped for PT_STRING8. For
                             // example 0x8123001F becomes 0x8123001E.
-                            ulCount = (ulCount & 0xFFFF0000) | ((UInt32)PROP_TYPE.PT_STRING8);
+                            ulPropTag = (ulPropTag & 0xFFFF0000) | ((UInt32)PROP_TYPE.PT_STRING8);
                             lpInputValPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SPropValue)));
-                            inputProp.ulPropTag = ulCount;
+                            inputProp.ulPropTag = ulPropTag;
                             inputProp.dwAlignPad = 0;
                             valPtr = Marshal.StringToHGlobalAnsi(_value);
                             // The SPropValue union holds the string pointer as a 64-bit value so
@@ -249,14 +247,14 @@ namespace SpamSource
 
                 // Only the major part of the version string is used. For example "11.0.8206" gives
                 // 11.
-                double verness = Convert.ToDouble(app.Version.Split('.')[0]);
-                if ( verness < 11 )
+                double majorVersion = Convert.ToDouble(app.Version.Split('.')[0]);
+                if ( majorVersion < 11 )
                 {
                     LogThis.Log.LogThis("Forcing send", LogThis.eloglevel.info);
                     Office.CommandBarControl ctrl = ((Office._CommandBars)((Outlook._Explorer)app.ActiveExplorer()).CommandBars).FindControl(1, 5488, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
                     ctrl.Execute();
                 }
-                else if (verness < 12)
+                else if (majorVersion < 12)
                 {
                     LogThis.Log.LogThis("Forcing send", LogThis.eloglevel.info);
                     Office.CommandBarControl ctrl = ((Office._CommandBars)((Outlook._Explorer)app.ActiveExplorer()).CommandBars).FindControl(1, 7095, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
@@ -955,9 +953,9 @@ namespace SpamSource
             {
                 // The binary property comes back as an object array of boxed bytes, which
                 // Array.Copy unboxes into a real byte array.
-                object[] lableValues = (object[])value1;
-                byte[] bin = new byte[lableValues.GetLength(0)];
-                Array.Copy(lableValues, bin, lableValues.GetLength(0));
+                object[] boxedBytes = (object[])value1;
+                byte[] bin = new byte[boxedBytes.GetLength(0)];
+                Array.Copy(boxedBytes, bin, boxedBytes.GetLength(0));
 
                 // ASCII decoding turns every byte above 0x7F into '?', so 8-bit content is not
                 // preserved in mimedata.
@@ -1282,7 +1280,7 @@ namespace SpamSource
                         // A bodytype of 1 is the Outlook plain text editor, which takes
                         // text/plain. Every other editor, HTML and RTF included, is labelled
                         // text/html.
-                        if (mdata.bodytype == 1)
+                        if (mdata.bodytype == (int)Outlook.OlEditorType.olEditorText)
                         {
                             mdata.header = mdata.header.Insert(totallen, "\r\nContent-Type: text/plain\r\nX-SpamSource-note: Converted to text/plain by SpamSource");
                         }
@@ -1414,9 +1412,9 @@ namespace SpamSource
             string temp = null;
             if (value1 != null )
             {
-                object[] lableValues = (object[])value1;
-                byte[] bin = new byte[lableValues.GetLength(0)];
-                Array.Copy(lableValues, bin, lableValues.GetLength(0));
+                object[] boxedBytes = (object[])value1;
+                byte[] bin = new byte[boxedBytes.GetLength(0)];
+                Array.Copy(boxedBytes, bin, boxedBytes.GetLength(0));
 
                 temp = encoding.GetString(bin);
             }
@@ -1474,7 +1472,7 @@ namespace SpamSource
             return true;
         }
 
-        private bool ProcessReportItem(Outlook._ReportItem mailitem, ref MESSAGE_DATA pData, Settings pSettings)
+        private bool ProcessReportItem(Outlook._ReportItem reportitem, ref MESSAGE_DATA pData, Settings pSettings)
         {
             Log.LogThis("Processing ReportItem", LogThis.eloglevel.info);
 
@@ -1483,18 +1481,18 @@ namespace SpamSource
             //Message Subject
             string subject = "";
 
-            subject = mailitem.Subject;
+            subject = reportitem.Subject;
             pData.subject = subject;
 
             //If message is an attachment and appears to be a spam service attachment then deal with it differently
             if (pSettings.attach_are_messages &&
-                mailitem.Attachments.Count > 0 &&
+                reportitem.Attachments.Count > 0 &&
                 pSettings.attach_when_subject != null &&
                 pSettings.attach_when_subject.Length > 0 &&
                 subject.Contains(pSettings.attach_when_subject))
             {
                 Redemption.SafeReportItem smsg = new Redemption.SafeReportItem();
-                smsg.Item = mailitem;
+                smsg.Item = reportitem;
 
                 //Don't care about the attachment subject as the inner message has sufficient information
                 //No need to get anymore information as we store the other headers when this is passed for further processing
@@ -1510,10 +1508,10 @@ namespace SpamSource
             }
 
             /* fetch mail body */
-            pData.body = mailitem.Body;
+            pData.body = reportitem.Body;
 
             /* fetch mail headers */
-            String value = (string)utils.HrGetOneProp(mailitem.MAPIOBJECT, PR_TRANSPORT_MESSAGE_HEADERS);
+            String value = (string)utils.HrGetOneProp(reportitem.MAPIOBJECT, PR_TRANSPORT_MESSAGE_HEADERS);
             if (!String.IsNullOrEmpty(value))
             {
                 pData.header = value;
@@ -1521,13 +1519,13 @@ namespace SpamSource
 
             ASCIIEncoding encoding = new ASCIIEncoding();
 
-            object value1 = utils.HrGetOneProp(mailitem.MAPIOBJECT, PR_INTERNET_CONTENT);
+            object value1 = utils.HrGetOneProp(reportitem.MAPIOBJECT, PR_INTERNET_CONTENT);
             string temp = null;
             if (value1 != null )
             {
-                object[] lableValues = (object[])value1;
-                byte[] bin = new byte[lableValues.GetLength(0)];
-                Array.Copy(lableValues, bin, lableValues.GetLength(0));
+                object[] boxedBytes = (object[])value1;
+                byte[] bin = new byte[boxedBytes.GetLength(0)];
+                Array.Copy(boxedBytes, bin, boxedBytes.GetLength(0));
 
                 temp = encoding.GetString(bin);
             }
@@ -1550,7 +1548,7 @@ namespace SpamSource
 
                 Redemption.SafeReportItem smsg = RedemptionLoader.new_SafeReportItem();
                 smsg.AuthKey = OurAuthKey;
-                smsg.Item = mailitem;
+                smsg.Item = reportitem;
                 smsg.SaveAs(tempfilename, (int)RedemptionSaveAsType.olRFC822);
                 if ( smsg != null)
                 {
@@ -1576,7 +1574,7 @@ namespace SpamSource
             if (pSettings.message_handling == (int)SpamSourceClass.message_handling_types.SEND_ATTACHMENTS)
             {
                 Redemption.SafeMailItem smsg = new Redemption.SafeMailItem();
-                smsg.Item = mailitem;
+                smsg.Item = reportitem;
 
                 Int32 attachsCount = smsg.Attachments.Count;
                 for (Int32 i = 1; i <= attachsCount; i++)
@@ -1592,7 +1590,7 @@ namespace SpamSource
                 }
             }
 
-            pData.bodytype = (int)mailitem.GetInspector.EditorType;
+            pData.bodytype = (int)reportitem.GetInspector.EditorType;
 
             //Cleanup
             utils.Cleanup();
@@ -1600,7 +1598,7 @@ namespace SpamSource
             return true;
         }
 
-        private bool ProcessPostItem(Outlook._PostItem mailitem, ref MESSAGE_DATA pData, Settings pSettings)
+        private bool ProcessPostItem(Outlook._PostItem postitem, ref MESSAGE_DATA pData, Settings pSettings)
         {
             Log.LogThis("Processing PostItem.", LogThis.eloglevel.info);
 
@@ -1610,18 +1608,18 @@ namespace SpamSource
             string subject = "";
             string body = "";
 
-            subject = mailitem.Subject;
+            subject = postitem.Subject;
             pData.subject = subject;
 
             //If message is an attachment and appears to be a spam service attachment then deal with it differently
             if (pSettings.attach_are_messages &&
-                mailitem.Attachments.Count > 0 &&
+                postitem.Attachments.Count > 0 &&
                 pSettings.attach_when_subject != null &&
                 pSettings.attach_when_subject.Length > 0 &&
                 subject.Contains(pSettings.attach_when_subject))
             {
                 Redemption.SafePostItem smsg = new Redemption.SafePostItem();
-                smsg.Item = mailitem;
+                smsg.Item = postitem;
                 pData.mimedata = smsg.Attachments[1].AsText;
                 pData.original_mime = true;
                 if ( smsg != null)
@@ -1633,30 +1631,30 @@ namespace SpamSource
             }
 
             /* fetch mail body */
-            body = mailitem.HTMLBody;
-            if (mailitem.GetInspector.EditorType == Outlook.OlEditorType.olEditorText)
+            body = postitem.HTMLBody;
+            if (postitem.GetInspector.EditorType == Outlook.OlEditorType.olEditorText)
             {
-                body = mailitem.Body;
+                body = postitem.Body;
             }
 
             /* fetch mail headers */
-            String value = (string)utils.HrGetOneProp(mailitem.MAPIOBJECT, PR_TRANSPORT_MESSAGE_HEADERS);
+            String value = (string)utils.HrGetOneProp(postitem.MAPIOBJECT, PR_TRANSPORT_MESSAGE_HEADERS);
             if (!String.IsNullOrEmpty(value))
             {
-                pData.header = value.ToString();
+                pData.header = value;
             }
 
             pData.body = body;
 
             ASCIIEncoding encoding = new ASCIIEncoding();
 
-            object value1 = utils.HrGetOneProp(mailitem.MAPIOBJECT, PR_INTERNET_CONTENT);
+            object value1 = utils.HrGetOneProp(postitem.MAPIOBJECT, PR_INTERNET_CONTENT);
             string temp = null;
             if (value1 != null)
             {
-                object[] lableValues = (object[])value1;
-                byte[] bin = new byte[lableValues.GetLength(0)];
-                Array.Copy(lableValues, bin, lableValues.GetLength(0));
+                object[] boxedBytes = (object[])value1;
+                byte[] bin = new byte[boxedBytes.GetLength(0)];
+                Array.Copy(boxedBytes, bin, boxedBytes.GetLength(0));
 
                 temp = encoding.GetString(bin);
             }
@@ -1678,7 +1676,7 @@ namespace SpamSource
 
                 Redemption.SafePostItem smsg = RedemptionLoader.new_SafePostItem();
                 smsg.AuthKey = OurAuthKey;
-                smsg.Item = mailitem;
+                smsg.Item = postitem;
                 smsg.SaveAs(tempfilename, (int)RedemptionSaveAsType.olRFC822);
                 if ( smsg != null)
                 {
@@ -1704,7 +1702,7 @@ namespace SpamSource
             if (pSettings.message_handling == (int)SpamSourceClass.message_handling_types.SEND_ATTACHMENTS)
             {
                 Redemption.SafeMailItem smsg = new Redemption.SafeMailItem();
-                smsg.Item = mailitem;
+                smsg.Item = postitem;
 
                 Int32 attachsCount = smsg.Attachments.Count;
                 for (Int32 i = 1; i <= attachsCount; i++)
@@ -1721,7 +1719,7 @@ namespace SpamSource
             }
 
             //Lets see if we get the correct message editor type
-            pData.bodytype = (int)mailitem.GetInspector.EditorType;
+            pData.bodytype = (int)postitem.GetInspector.EditorType;
 
             //Cleanup
             utils.Cleanup();
@@ -2009,21 +2007,20 @@ namespace SpamSource
         {
             try
             {
-                string temp = mime;
                 // The split happens only at the first blank line, so result[0] is the rebuilt
                 // header block and result[1] is everything after it. MIME with no blank line has
                 // no result[1], and the exception from that is logged and rethrown to the caller.
-                string[] result = temp.Split(new string[] { "\r\n\r\n" }, 2, StringSplitOptions.None);
+                string[] result = mime.Split(new string[] { "\r\n\r\n" }, 2, StringSplitOptions.None);
 
-                string buildHeaders = result[0].ToString();
+                string buildHeaders = result[0];
 
-                string rebuiltHeaders = result[1].ToString();
+                string rebuiltBody = result[1];
 
-                string mytemp = "";
-                string mytemp2 = "";
+                string contenttype = "";
+                string contentdescrip = "";
 
                 Log.LogThis("Extracting Content parts", LogThis.eloglevel.info);
-                bool bResult = ExtractContentType(buildHeaders, ref mytemp, ref mytemp2);
+                bool bResult = ExtractContentType(buildHeaders, ref contenttype, ref contentdescrip);
                 if (bResult)
                 {
                     Log.LogThis("Replacing Content parts", LogThis.eloglevel.info);
@@ -2031,7 +2028,7 @@ namespace SpamSource
                     // carry over. Every other header comes from the original transport headers
                     // passed in.
                     buildHeaders = headers;
-                    bResult = ReplaceContentType(ref buildHeaders, mytemp, mytemp2);
+                    bResult = ReplaceContentType(ref buildHeaders, contenttype, contentdescrip);
                 }
                 else
                 {
@@ -2043,7 +2040,7 @@ namespace SpamSource
                     Log.LogThis("Constructing new headers", LogThis.eloglevel.info);
                     // One blank line separates the merged headers from the rebuilt body, as in RFC
                     // 822.
-                    mime = buildHeaders + "\r\n\r\n" + result[1].ToString();
+                    mime = buildHeaders + "\r\n\r\n" + rebuiltBody;
                 }
                 else
                 {
@@ -2166,10 +2163,10 @@ namespace SpamSource
 
         /// <summary>
         /// Copies the Content-Type and Content-Description fields, continuation lines and trailing
-        /// CRLF included, into temp and temp2. When a field repeats, the last one wins, and the
-        /// field name is compared without regard to case.
+        /// CRLF included, into contenttype and contentdescrip. When a field repeats, the last one
+        /// wins, and the field name is compared without regard to case.
         /// </summary>
-        private static bool ExtractContentType(string headers, ref string temp, ref string temp2)
+        private static bool ExtractContentType(string headers, ref string contenttype, ref string contentdescrip)
         {
 
             Regex HEADER_TITLE = new Regex(@"^[^\00-\x1F\x7F:]{1,}(?=:)", RegexOptions.Multiline);
@@ -2183,29 +2180,29 @@ namespace SpamSource
                 {
                     if (i < mylinematches.Count - 1)
                     {
-                        temp = headers.Substring(mylinematches[i].Index, (mylinematches[i + 1].Index) - mylinematches[i].Index);
+                        contenttype = headers.Substring(mylinematches[i].Index, (mylinematches[i + 1].Index) - mylinematches[i].Index);
                     }
                     else if (i == mylinematches.Count - 1)
                     {
-                        temp = headers.Substring(mylinematches[i].Index, headers.Length - mylinematches[i].Index);
+                        contenttype = headers.Substring(mylinematches[i].Index, headers.Length - mylinematches[i].Index);
                     }
                 }
                 else if (t.Contains("content-description"))
                 {
                     if (i < mylinematches.Count - 1)
                     {
-                        temp2 = headers.Substring(mylinematches[i].Index, (mylinematches[i + 1].Index) - mylinematches[i].Index);
+                        contentdescrip = headers.Substring(mylinematches[i].Index, (mylinematches[i + 1].Index) - mylinematches[i].Index);
                     }
                     else if (i == mylinematches.Count - 1)
                     {
-                        temp2 = headers.Substring(mylinematches[i].Index, headers.Length - mylinematches[i].Index);
+                        contentdescrip = headers.Substring(mylinematches[i].Index, headers.Length - mylinematches[i].Index);
                     }
                 }
 
             }
             // Only a missing Content-Type counts as a failure. Content-Description is optional and
-            // temp2 may stay empty.
-            if (temp.Length == 0)
+            // contentdescrip may stay empty.
+            if (contenttype.Length == 0)
             {
                 return false;
             }
