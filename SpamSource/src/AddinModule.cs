@@ -396,7 +396,7 @@ namespace SpamSource
 
         // The error is shown only in move mode (post_process 2), the only mode that uses the
         // folder.
-        if (this._appSettings.post_process == 2)
+        if (this._appSettings.post_process == (int)SpamSourceClass.post_process_types.MOVE)
           System.Windows.Forms.MessageBox.Show("Error setting Move folder: " + err.Message, "SpamSource");
         // The IDs are cleared in memory only, so the saved settings still hold them on the next
         // start.
@@ -512,7 +512,7 @@ namespace SpamSource
             }
             // post_process 1 deletes and 2 moves the reported item, and only after a successful
             // send; any other value leaves it where it is.
-            if (this._appSettings.post_process == 1)
+            if (this._appSettings.post_process == (int)SpamSourceClass.post_process_types.DELETE)
             {
 
               // Only the reference that matched the item's type is non-null, so exactly one branch
@@ -523,7 +523,7 @@ namespace SpamSource
               Log.LogThis("Single Message Deleted", eloglevel.info);
 
             }
-            else if (this._appSettings.post_process == 2)
+            else if (this._appSettings.post_process == (int)SpamSourceClass.post_process_types.MOVE)
             {
               if (this._destFldr != null)
               {
@@ -766,9 +766,9 @@ namespace SpamSource
 
       AddinExpress.Outlook.SecurityManager vSecure = new AddinExpress.Outlook.SecurityManager();
       Outlook._Inspector vInspector = this.OutlookApp.ActiveInspector();
-      object mailItem = vInspector.CurrentItem;
+      object currentItem = vInspector.CurrentItem;
       vSecure.DisableOOMWarnings = true;
-      ArrayList data = this._spamsource.ProcessSingleMessage(mailItem, this._appSettings);
+      ArrayList data = this._spamsource.ProcessSingleMessage(currentItem, this._appSettings);
       if (data.Count > 0)
       {
         this._spamsource.RepairMessages(data, this.OutlookApp, this._appSettings);
@@ -818,8 +818,8 @@ namespace SpamSource
       vSecure.DisableOOMWarnings = false;
       if (vInspector != null)
         Marshal.ReleaseComObject(vInspector);
-      if (mailItem != null)
-        Marshal.ReleaseComObject(mailItem);
+      if (currentItem != null)
+        Marshal.ReleaseComObject(currentItem);
 
     }
 
@@ -894,7 +894,7 @@ namespace SpamSource
       //We cast the inspector variable to an Outlook._Inspector type. 
       Outlook._Inspector objInspector;
       object objItem = null;
-      Outlook.MailItem ppMailItem = null;
+      Outlook.MailItem mailItem = null;
 
       MailType mailType = MailType.MtUnknown;
       try
@@ -910,12 +910,12 @@ namespace SpamSource
             objItem = objInspector.CurrentItem;
             if (objItem is Outlook.MailItem)
             {
-              ppMailItem = objItem as Microsoft.Office.Interop.Outlook.MailItem;
+              mailItem = objItem as Outlook.MailItem;
 
               // A mail item with no sender name is treated as outgoing, as with a draft being
               // composed. Report buttons are hidden for outgoing items and shown for received
               // ones.
-              if (string.IsNullOrEmpty(ppMailItem.SenderName))
+              if (string.IsNullOrEmpty(mailItem.SenderName))
               {
                 // appears to be an outgoing message
                 mailType = MailType.MtOutgoing;
@@ -929,7 +929,7 @@ namespace SpamSource
           }
           finally
           {
-            // ppMailItem refers to the same object as objItem, so this single release covers both.
+            // mailItem refers to the same object as objItem, so this single release covers both.
             if (objItem != null)
               Marshal.ReleaseComObject(objItem);
           }
